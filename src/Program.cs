@@ -14,6 +14,7 @@ namespace SH200BL
             string comPort = "";
             string serialNumber = "";
             string operationMode = "";
+            send_welcome_message();
          
             try { comPort = args[0]; serialNumber = args[1]; }
             catch (Exception) { Console.WriteLine("ERROR:<COMMAND LINE PARAMETER INCORRECT>"); return; }
@@ -101,12 +102,10 @@ namespace SH200BL
             // Only sent after every block was echoed. No reply is read.
             Commands.send_set_jump_to_main();
             Console.WriteLine("MSG:<DEVICE WILL BE RESTARTED...>");
+            send_exit_message();
             Thread.Sleep(3000);
         }
 
-        /// <summary>
-        /// Neither banner method is called from Main.
-        /// </summary>
         static void send_welcome_message()
         {
             Console.ForegroundColor = ConsoleColor.DarkGreen;
