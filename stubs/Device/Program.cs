@@ -49,11 +49,9 @@ namespace Device
             {
                 string frame = port.ReadLine();
                 byte[] data = Convert.FromHexString(frame.TrimStart((char)2));
-                int sum = 0;
-                foreach (byte b in data) sum += b;
 
                 // Frames for another address, or with a wrong checksum, get no answer.
-                if (sum % 256 != 0 || Convert.ToHexString(data, 0, 4) != address) continue;
+                if (device_sum(data) != 0 || Convert.ToHexString(data, 0, 4) != address) continue;
 
                 byte[] answer = device_handle(data.AsSpan(5).ToArray());
                 if (answer != null) device_send(port, answer);
@@ -88,12 +86,20 @@ namespace Device
             return null;
         }
 
+        /// <summary>
+        /// The sum of all bytes mod 256; a whole frame, its checksum included, sums to 0.
+        /// </summary>
+        static int device_sum(byte[] data)
+        {
+            int sum = 0;
+            foreach (byte b in data) sum += b;
+            return sum % 256;
+        }
+
         static void device_send(SerialPort port, byte[] message)
         {
             byte[] data = [.. Convert.FromHexString(address), 0, .. message];
-            int sum = 0;
-            foreach (byte b in data) sum += b;
-            data[4] = (byte)(256 - sum % 256);
+            data[4] = (byte)(256 - device_sum(data));
 
             port.Write([2], 0, 1);
             port.Write(Convert.ToHexString(data));
