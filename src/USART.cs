@@ -13,7 +13,7 @@ namespace SH200BL
 
       public static void usart_set_port_number(string portNumber)
       {
-          port.PortName = "COM" + portNumber; ;
+          port.PortName = "COM" + portNumber;
       }
 
       public static bool usart_port_open()
@@ -133,7 +133,7 @@ namespace SH200BL
            byte[] message = new byte[1];
            bool result = true;
 
-           message[0] = 3; ;
+           message[0] = 3;
 
            try
            {
