@@ -24,7 +24,6 @@ namespace Device
             address = args[1].Substring(0, 8).ToUpperInvariant();
             mode = args[2];
             flash = new byte[args.Length > 3 ? int.Parse(args[3]) : 32768];
-            Array.Fill(flash, (byte)0xFF);
 
             // A virtual null-modem cable: the loader opens COM<n>, this program the other end.
             string ownEnd = "COM" + args[0] + ".device";
@@ -68,7 +67,6 @@ namespace Device
                 case 2:
                     // In normal mode this restarts the device into service mode without an answer.
                     if (mode == "NORM") { mode = "BOOT"; return null; }
-                    Array.Fill(flash, (byte)0xFF);
                     flashPos = 0;
                     return [2, 2, 0x45, 0x43];
 
